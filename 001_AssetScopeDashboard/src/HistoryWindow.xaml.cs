@@ -45,8 +45,7 @@ namespace AssetScopeDashboard
                 return;
             }
 
-            // Newest first relies on file names sorting by time; the compare step assumes this
-            // order.
+            // Newest first relies on file names sorting by time.
             var files = Directory.GetFiles(_historyDir, "*.json")
                 .OrderByDescending(f => f)
                 .ToList();
@@ -122,10 +121,10 @@ namespace AssetScopeDashboard
                 return;
             }
 
-            // Oldest -> Newest (simple compare)
+            // SelectedItems follows click order, so the two are put newest first before the
+            // Oldest -> Newest compare.
+            items = items.OrderByDescending(i => i.Report.TimestampUtc).ToArray();
             var older = items[1].Report;
-            // Assumes items[0] is the newer scan; SelectedItems follows click order, so selecting
-            // the older row first swaps the direction of both deltas.
             var newer = items[0].Report;
 
             // Example: 5 MB then 3 MB gives -2 MB, shown as "-2 MB".

@@ -122,9 +122,7 @@ namespace AssetScopeDashboard
             OnPropertyChanged(nameof(UpgradeButtonText));
 
             AutoLoadLastProjectIfPossible();
-            // This always resets the summary cards to "—", even if a cached scan was just loaded
-            // above. Calling it with no argument takes the null branch.
-            RefreshSummary();
+            RefreshSummary(_currentReport);
         }
 
         protected override void OnClosed(EventArgs e)
