@@ -280,10 +280,8 @@ namespace AssetScopeDashboard
             if (SelectedProject == null) return;
 
             var removedPath = SelectedProject.ProjectPath;
-            // The loaded project is recognised by finding its path inside the header text, because
-            // the header starts with the report's project path. The match ignores case, so any
-            // header that contains the removed path counts as loaded.
-            var wasLoaded = HasLoadedProject && HeaderLine.Contains(removedPath, StringComparison.OrdinalIgnoreCase);
+            // The loaded project is recognised by the loaded report's project path, ignoring case.
+            var wasLoaded = HasLoadedProject && string.Equals(_currentReport?.ProjectPath, removedPath, StringComparison.OrdinalIgnoreCase);
 
             // Removing the selected item and then selecting the first remaining one keeps a
             // selection whenever the list is not empty.
@@ -487,15 +485,14 @@ namespace AssetScopeDashboard
         }
 
         /// <summary>
-        /// Returns null when no project is selected or its folder is gone. Unity paths use '/' and
-        /// are turned into OS separators before being joined to the selected project's root, not to
-        /// the report's root.
+        /// Returns null when no report is loaded or its project folder is gone. Unity paths use '/'
+        /// and are turned into OS separators before being joined to the loaded report's root.
         /// </summary>
         private string? GetFullAssetPath(string unityPath)
         {
-            if (SelectedProject == null) return null;
+            if (_currentReport == null) return null;
 
-            var projectRoot = SelectedProject.ProjectPath;
+            var projectRoot = _currentReport.ProjectPath;
             if (string.IsNullOrWhiteSpace(projectRoot) || !Directory.Exists(projectRoot))
                 return null;
 
@@ -678,7 +675,7 @@ namespace AssetScopeDashboard
                     UseShellExecute = false
                 };
 
-                var proc = Process.Start(psi);
+                using var proc = Process.Start(psi);
                 if (proc == null) throw new Exception("Failed to start scanner.");
 
                 await proc.WaitForExitAsync();

@@ -185,6 +185,8 @@ internal static class Program
 
             // asset path is meta path minus ".meta"
             var assetFull = meta.Substring(0, meta.Length - ".meta".Length);
+            // A folder's .meta carries a GUID too, but a folder is not an asset.
+            if (Directory.Exists(assetFull)) continue;
             // Separators are normalized so Windows paths match the "Assets/..." form used in GUID
             // map values and in StringEqualsPath.
             var rel = Path.GetRelativePath(assetsDir, assetFull).Replace('\\', '/');

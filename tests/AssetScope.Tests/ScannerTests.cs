@@ -30,6 +30,7 @@ public sealed class ScannerTests : IDisposable
         WriteAsset(project, "Assets/Resources/loaded.png", new string('r', 1000), "22222222222222222222222222222222");
         var scene = $"%YAML 1.1\n  m_Texture: {{fileID: 2800000, guid: {usedGuid}, type: 3}}\n";
         WriteAsset(project, "Assets/Scenes/Main.unity", scene, "33333333333333333333333333333333");
+        File.WriteAllText(Path.Combine(project, "Assets", "Textures.meta"), "guid: 44444444444444444444444444444444\n");
         var reportPath = Path.Combine(_root, "out", "report.json");
 
         Assert.Equal(0, Program.Main(new[] { project, reportPath }));
