@@ -147,23 +147,22 @@ namespace AssetScopeDashboard
             return false;
         }
 
-        private System.IO.FileSystemWatcher? _licenseWatcher;
+        private FileSystemWatcher? _licenseWatcher;
 
         private void StartLicenseWatcher()
         {
-            var dir = _appDataDir;
-            Directory.CreateDirectory(dir);
+            Directory.CreateDirectory(_appDataDir);
 
             // The watcher filters on the exact file name license.txt in the app-data folder.
             // Renaming the file away raises Renamed, and the reload then sees it as missing.
-            _licenseWatcher = new System.IO.FileSystemWatcher(dir)
+            _licenseWatcher = new FileSystemWatcher(_appDataDir)
             {
                 Filter = "license.txt",
                 NotifyFilter =
-                System.IO.NotifyFilters.FileName
-                | System.IO.NotifyFilters.Size
-                | System.IO.NotifyFilters.LastWrite
-                | System.IO.NotifyFilters.CreationTime
+                NotifyFilters.FileName
+                | NotifyFilters.Size
+                | NotifyFilters.LastWrite
+                | NotifyFilters.CreationTime
             };
 
             // Watcher events are raised on a thread-pool thread. OnLicenseChanged marshals to the
@@ -533,7 +532,7 @@ namespace AssetScopeDashboard
                 return;
             }
 
-            var dlg = new Microsoft.Win32.SaveFileDialog
+            var dlg = new SaveFileDialog
             {
                 Title = kind == "csv" ? "Export CSV" : "Export JSON",
                 FileName = $"AssetScope_{DateTime.Now:yyyyMMdd_HHmmss}.{kind}",
@@ -936,7 +935,7 @@ namespace AssetScopeDashboard
 
         private static string? PickFolderWithOpenFolderDialog()
         {
-            var dialog = new Microsoft.Win32.OpenFolderDialog
+            var dialog = new OpenFolderDialog
             {
                 Title = "Select your Unity project folder (contains Assets, ProjectSettings, Packages)."
             };
